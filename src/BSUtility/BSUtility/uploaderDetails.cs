@@ -1,0 +1,9 @@
+namespace BSUtility
+{
+    public class uploaderDetails
+    {
+        public string identityID;
+        public string bucketID;
+        public AmazonUploader AUL;
+    }
+}
