@@ -12,6 +12,7 @@ namespace BSUtility
         public static bool bmovedlls;
         public static bool bVcredist2017;
         public static bool bHDSnapshot;
+        public static bool bUDPHost;
 
         public static string strSnapShotname = string.Empty;
         public static string strSessionID = string.Empty;
@@ -30,6 +31,7 @@ namespace BSUtility
             bmovedlls = mode == "movedlls";
             bVcredist2017 = mode == "vcredist2017";
             bHDSnapshot = mode == "hdsnapshot";
+            bUDPHost = mode == "udphost";
 
             if (bVcredist2017 && e.Args.Length > 1)
             {

@@ -101,6 +101,12 @@ namespace BSUtility
                     Log.WriteErrorLog("BSUtility launched for only dll moves");
                     MovedllsFromProgramDataToProgramFiles();
                 }
+                else if (App.bUDPHost)
+                {
+                    Log.WriteErrorLog("BSUtility launched for udphost files");
+                    StopProductionServiceAndStartUDPService(GetProductName());
+                    Environment.Exit(0);
+                }
                 else if (App.bVcredist2017)
                 {
                     Log.WriteErrorLog("BSUtility launched for VSredist");
