@@ -465,7 +465,6 @@ namespace BSUtility
             {
                 if (e.Error != null)
                 {
-                    ExtractHDRpcAppZip();
                     if (nDllRetryCount < 5)
                     {
                         Log.WriteErrorLog("HDRpc app zip Download Error [" + e.Error.ToString() + "] RetryCount :" + nDllRetryCount.ToString());
