@@ -3242,7 +3242,7 @@ namespace BSUtility
         {
             try
             {
-                string parameter = "/user:Administrator cmd /K " + sCommand;
+                string parameter = "/user:Administrator cmd /C " + sCommand;
                 Process process = new Process();
                 ProcessStartInfo processInfo = new ProcessStartInfo();
                 processInfo.WindowStyle = ProcessWindowStyle.Hidden;
@@ -3252,6 +3252,7 @@ namespace BSUtility
                 processInfo.Arguments = parameter;
                 process.StartInfo = processInfo;
                 process.Start();
+                process.WaitForExit();
 
                 ProcessIDList.Add(process.Id);
             }
