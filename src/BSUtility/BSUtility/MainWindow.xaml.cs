@@ -3273,7 +3273,11 @@ namespace BSUtility
                 {
                     try
                     {
-                        sc1.Start();
+                        sc1.Refresh();
+                        if (sc1.Status.Equals(ServiceControllerStatus.Stopped))
+                        {
+                            sc1.Start();
+                        }
                     }
                     catch (Exception e)
                     {
@@ -3283,6 +3287,7 @@ namespace BSUtility
                     }
 
                     Thread.Sleep(5000);
+                    sc1.Refresh();
                     if (sc1.Status.Equals(ServiceControllerStatus.Running))
                     {
                         Log.WriteErrorLog("Service Stared Successfully");
