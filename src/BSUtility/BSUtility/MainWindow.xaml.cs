@@ -560,7 +560,7 @@ namespace BSUtility
                 try
                 {
                     Log.WriteErrorLog("D3dcompiler47FileCheck before");
-                    D3dcompiler47FileCheck();
+                    D3dcompiler47FileCheck(true);
                     Log.WriteErrorLog("D3dcompiler47FileCheck After");
                 }
                 catch (Exception ex)
@@ -974,16 +974,17 @@ namespace BSUtility
             }
         }
 
-        private void D3dcompiler47FileCheck()
+        private void D3dcompiler47FileCheck(bool bHelpdesk = false)
         {
             try
             {
+                string rpcAppFolder = bHelpdesk ? "HelpDeskPerformance\\RpcApp" : "CalvaBexPerformance\\RpcApp";
                 if (!File.Exists(Path.Combine(Environment.SystemDirectory, "d3dcompiler_47.dll")))
                 {
-                    fileCopy("10.0");
-                    if (!string.Equals(startCodec(), "50"))
+                    fileCopy("10.0", rpcAppFolder);
+                    if (!string.Equals(startCodec(rpcAppFolder), "50"))
                     {
-                        fileCopy("6.3");
+                        fileCopy("6.3", rpcAppFolder);
                         Log.WriteErrorLog("return code is not 50, so copying 6.3 version");
                     }
                     else
@@ -998,13 +999,13 @@ namespace BSUtility
             }
         }
 
-        private void fileCopy(String compiler)
+        private void fileCopy(String compiler, string rpcAppFolder)
         {
             try
             {
                 String file = "d3dcompiler_47.dll";
-                String sourcePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CalvaBexPerformance\\RpcApp", "d3dcompiler", compiler, file);
-                string targetPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CalvaBexPerformance\\RpcApp", file);
+                String sourcePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, rpcAppFolder, "d3dcompiler", compiler, file);
+                string targetPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, rpcAppFolder, file);
                 Log.WriteErrorLog("fileCopy d3dcompiler_47.dll: sourcePath [" + sourcePath + "] targetPath [" + targetPath + "]");
                 File.Copy(sourcePath, targetPath, true);
             }
@@ -1014,12 +1015,12 @@ namespace BSUtility
             }
         }
 
-        private String startCodec()
+        private String startCodec(string rpcAppFolder)
         {
             String codecType = String.Empty;
             try
             {
-                String sourcePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CalvaBexPerformance\\RpcApp", "RPCCodecEngine.exe");
+                String sourcePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, rpcAppFolder, "RPCCodecEngine.exe");
                 ProcessStartInfo psi = new ProcessStartInfo();
                 psi.FileName = "cmd";
                 psi.RedirectStandardInput = true;
