@@ -1623,8 +1623,8 @@ namespace BSUtility
             }
             catch (Exception e)
             {
-                Environment.Exit(0);
                 Log.WriteErrorLog("E @ closing application [" + e.ToString() + "]");
+                Environment.Exit(0);
             }
         }
 
