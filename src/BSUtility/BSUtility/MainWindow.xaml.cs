@@ -1696,9 +1696,9 @@ namespace BSUtility
                 {
                     try
                     {
-                        if (File.Exists(App.dataPath + "\\CalvaBex\\vcredist2017.exe"))
+                        if (File.Exists(App.dataPath + "vcredist2017.exe"))
                         {
-                            File.Delete(App.dataPath + "\\CalvaBex\\vcredist2017.exe");
+                            File.Delete(App.dataPath + "vcredist2017.exe");
                         }
                     }
                     catch (Exception e)
