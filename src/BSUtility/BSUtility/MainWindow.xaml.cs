@@ -2931,6 +2931,7 @@ namespace BSUtility
                         }
 
                         dllDestPath = strAppDataPath + "\\HelpDesk Viewer\\" + dllZipName;
+                        dllPath = dllDestPath;
                     }
                     if (string.IsNullOrEmpty(dllDestPath))
                     {
