@@ -3181,6 +3181,7 @@ namespace BSUtility
 
                     case ServiceControllerStatus.Stopped:
                         Log.WriteErrorLog("RPCService was Stopped.");
+                        CopyFilesUDPHostTOApplicationPath(Productname);
                         break;
 
                     case ServiceControllerStatus.Paused:
