@@ -1850,9 +1850,13 @@ namespace BSUtility
                         };
 
                         vStart.Arguments = "/SILENT /VERYSILENT /SUPPRESSMSGBOXES /NORESTART";
-                        Process.Start(vStart);
-                        IniFile obj1 = new IniFile("RPCSettings.ini");
-                        obj1.Write("VCredist2017", "1", "General Settings");
+                        Process vProcess = Process.Start(vStart);
+                        vProcess.WaitForExit();
+                        if (vProcess.ExitCode == 0)
+                        {
+                            IniFile obj1 = new IniFile("RPCSettings.ini");
+                            obj1.Write("VCredist2017", "1", "General Settings");
+                        }
                     }
                     else
                     {
