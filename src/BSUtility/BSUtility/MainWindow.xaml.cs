@@ -1800,7 +1800,6 @@ namespace BSUtility
         {
             try
             {
-                exeName.Substring(0, exeName.IndexOf('.'));
                 InstallVcredist();
             }
             catch (Exception ex)
