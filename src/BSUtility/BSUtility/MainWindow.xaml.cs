@@ -527,7 +527,7 @@ namespace BSUtility
 
                 programFile32Path = ProgramFilesx86();
 
-                string currentdir = Assembly.GetExecutingAssembly().Location.ToString().TrimEnd(('\\'));
+                string currentdir = Assembly.GetExecutingAssembly().Location.TrimEnd('\\');
                 string appname1 = currentdir.Substring(0, (currentdir.LastIndexOf('\\') + 1)).TrimEnd('\\');
                 string productname = appname1.Substring(appname1.LastIndexOf('\\') + 1);
 
@@ -780,7 +780,7 @@ namespace BSUtility
                 programFile32Path = ProgramFilesx86();
 
 
-                string currentdir = Assembly.GetExecutingAssembly().Location.ToString().TrimEnd(('\\'));
+                string currentdir = Assembly.GetExecutingAssembly().Location.TrimEnd('\\');
                 string appname1 = currentdir.Substring(0, (currentdir.LastIndexOf('\\') + 1)).TrimEnd('\\');
                 string productname = appname1.Substring(appname1.LastIndexOf('\\') + 1);
 
@@ -1070,7 +1070,7 @@ namespace BSUtility
             try
             {
                 Log.WriteErrorLog("start CopyP2PWindll");
-                string currentdir = Assembly.GetExecutingAssembly().Location.ToString().TrimEnd(('\\'));
+                string currentdir = Assembly.GetExecutingAssembly().Location.TrimEnd('\\');
                 string strAppPath = currentdir.Substring(0, (currentdir.LastIndexOf('\\') + 1));
 
                 string sourcePath = string.Empty;
@@ -1119,7 +1119,7 @@ namespace BSUtility
         }
         private void UnregisterDLLs()
         {
-            string currentDir = Assembly.GetExecutingAssembly().Location.ToString().TrimEnd(('\\'));
+            string currentDir = Assembly.GetExecutingAssembly().Location.TrimEnd('\\');
             string strAppPath = currentDir.Substring(0, (currentDir.LastIndexOf('\\') + 1));
 
             string[] dlls = new string[]
@@ -1172,7 +1172,7 @@ namespace BSUtility
         {
             try
             {
-                string currentDir = Assembly.GetExecutingAssembly().Location.ToString().TrimEnd(('\\'));
+                string currentDir = Assembly.GetExecutingAssembly().Location.TrimEnd('\\');
                 string appPath = currentDir.Substring(0, currentDir.LastIndexOf('\\') + 1);
 
                 string credProviderRegKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Authentication\Credential Providers\{19695582-B6B6-4A51-9DB2-A38DA71746DD}";
@@ -1219,7 +1219,7 @@ namespace BSUtility
         {
             try
             {
-                string currentDir = Assembly.GetExecutingAssembly().Location.ToString().TrimEnd('\\');
+                string currentDir = Assembly.GetExecutingAssembly().Location.TrimEnd('\\');
                 string appPath = currentDir.Substring(0, currentDir.LastIndexOf('\\') + 1);
 
                 string regAsmPath = GetRegAsmPath();
@@ -1342,7 +1342,7 @@ namespace BSUtility
         {
             try
             {
-                string currentDir = Assembly.GetExecutingAssembly().Location.ToString().TrimEnd(('\\'));
+                string currentDir = Assembly.GetExecutingAssembly().Location.TrimEnd('\\');
                 string appPath = currentDir.Substring(0, (currentDir.LastIndexOf('\\') + 1));
 
                 string dll = string.Empty;
@@ -1718,7 +1718,7 @@ namespace BSUtility
                         exeName = "vcredist" + random + ".exe";
                     }
 
-                    Log.WriteErrorLog("exeName [" + exeName.ToString() + "]");
+                    Log.WriteErrorLog("exeName [" + exeName + "]");
 
                     WebClient webClient = new WebClient();
                     Uri dllUri = new Uri(url);
@@ -1913,7 +1913,7 @@ namespace BSUtility
 
         public string GetProductName()
         {
-            string currentdir = Assembly.GetExecutingAssembly().Location.ToString().TrimEnd(('\\'));
+            string currentdir = Assembly.GetExecutingAssembly().Location.TrimEnd('\\');
             string appname1 = currentdir.Substring(0, (currentdir.LastIndexOf('\\') + 1)).TrimEnd('\\');
             string productname = appname1.Substring(appname1.LastIndexOf('\\') + 1);
             return productname;
@@ -3216,7 +3216,7 @@ namespace BSUtility
 
         private void CreateRPCService()
         {
-            string AppPath = AppDomain.CurrentDomain.BaseDirectory.ToString() + "CalvaBexService.exe";
+            string AppPath = AppDomain.CurrentDomain.BaseDirectory + "CalvaBexService.exe";
             if (File.Exists(AppPath))
             {
                 Log.WriteErrorLog("sc create RPCService start=auto binpath=\"" + AppPath + "\"");
