@@ -2134,34 +2134,34 @@ namespace BSUtility
 
                 if (pType == "host")
                 {
-                    Source_dllPath = ProgramFiles86 + "\\CalvaBex Host\\" + dllname;
-                    Dest_dllPath = strAppDataPath + "\\CalvaBex Host\\" + dllname;
-                    Log.WriteErrorLog("[" + Source_dllPath + "][" + Dest_dllPath + "]");
-                    File.Copy(Dest_dllPath, Source_dllPath, true);
+                    Dest_dllPath = ProgramFiles86 + "\\CalvaBex Host\\" + dllname;
+                    Source_dllPath = strAppDataPath + "\\CalvaBex Host\\" + dllname;
+                    Log.WriteErrorLog("[" + Dest_dllPath + "][" + Source_dllPath + "]");
+                    File.Copy(Source_dllPath, Dest_dllPath, true);
                     Log.WriteErrorLog("dll copy completed [" + dllname + "]");
                 }
                 else if (pType == "hybrid")
                 {
-                    Source_dllPath = ProgramFiles86 + "\\CalvaBex\\" + dllname;
-                    Dest_dllPath = strAppDataPath + "\\CalvaBex\\" + dllname;
-                    Log.WriteErrorLog("[" + Source_dllPath + "][" + Dest_dllPath + "]");
-                    File.Copy(Dest_dllPath, Source_dllPath, true);
+                    Dest_dllPath = ProgramFiles86 + "\\CalvaBex\\" + dllname;
+                    Source_dllPath = strAppDataPath + "\\CalvaBex\\" + dllname;
+                    Log.WriteErrorLog("[" + Dest_dllPath + "][" + Source_dllPath + "]");
+                    File.Copy(Source_dllPath, Dest_dllPath, true);
                     Log.WriteErrorLog("dll copy completed [" + dllname + "]");
                 }
                 else if (pType == "viewer")
                 {
-                    Source_dllPath = ProgramFiles86 + "\\CalvaBex Viewer\\" + dllname;
-                    Dest_dllPath = strAppDataPath + "\\CalvaBex Viewer\\" + dllname;
-                    Log.WriteErrorLog("[" + Source_dllPath + "][" + Dest_dllPath + "]");
-                    File.Copy(Dest_dllPath, Source_dllPath, true);
+                    Dest_dllPath = ProgramFiles86 + "\\CalvaBex Viewer\\" + dllname;
+                    Source_dllPath = strAppDataPath + "\\CalvaBex Viewer\\" + dllname;
+                    Log.WriteErrorLog("[" + Dest_dllPath + "][" + Source_dllPath + "]");
+                    File.Copy(Source_dllPath, Dest_dllPath, true);
                     Log.WriteErrorLog("dll copy completed [" + dllname + "]");
                 }
                 else if (GetProductName() == "HelpDesk Viewer")
                 {
-                    Source_dllPath = ProgramFiles86 + "\\HelpDesk Viewer\\" + dllname;
-                    Dest_dllPath = strAppDataPath + "\\HelpDesk Viewer\\" + dllname;
-                    Log.WriteErrorLog("[" + Source_dllPath + "][" + Dest_dllPath + "]");
-                    File.Copy(Dest_dllPath, Source_dllPath, true);
+                    Dest_dllPath = ProgramFiles86 + "\\HelpDesk Viewer\\" + dllname;
+                    Source_dllPath = strAppDataPath + "\\HelpDesk Viewer\\" + dllname;
+                    Log.WriteErrorLog("[" + Dest_dllPath + "][" + Source_dllPath + "]");
+                    File.Copy(Source_dllPath, Dest_dllPath, true);
                     Log.WriteErrorLog("HelpDesk Viewer dll copy completed [" + dllname + "]");
                 }
 
