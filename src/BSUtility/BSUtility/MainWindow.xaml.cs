@@ -522,7 +522,7 @@ namespace BSUtility
                 string strAppDataPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
                 string zipSourceFolder = string.Empty;
                 string zipDestinationFolder = string.Empty;
-                string productName = string.Empty;
+                string tempRpcAppFolder = string.Empty;
                 string programFile32Path = string.Empty;
 
                 programFile32Path = ProgramFilesx86();
@@ -532,10 +532,10 @@ namespace BSUtility
                 string productname = appname1.Substring(appname1.LastIndexOf('\\') + 1);
 
                 zipSourceFolder = strAppDataPath + "\\" + productname + "\\" + dllZipName;
-                productName = programFile32Path + "\\" + productname + "\\RpcApp";
+                tempRpcAppFolder = programFile32Path + "\\" + productname + "\\RpcApp";
                 zipDestinationFolder = programFile32Path + "\\" + productname + "\\HelpDeskPerformance\\";
 
-                ExtractZipAndMoveFilesToAppPath(zipSourceFolder, zipDestinationFolder, productName);
+                ExtractZipAndMoveFilesToAppPath(zipSourceFolder, zipDestinationFolder, tempRpcAppFolder);
                 try
                 {
                     CopyP2PWindll(true);
@@ -774,7 +774,7 @@ namespace BSUtility
                 string strAppDataPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
                 string zipSourceFolder = string.Empty;
                 string zipDestinationFolder = string.Empty;
-                string productName = string.Empty;
+                string tempRpcAppFolder = string.Empty;
                 string programFile32Path = string.Empty;
 
                 programFile32Path = ProgramFilesx86();
@@ -787,26 +787,26 @@ namespace BSUtility
                 if (pType == "host" || productname == "CalvaBex Host")
                 {
                     zipSourceFolder = strAppDataPath + "\\CalvaBex Host\\" + dllZipName;
-                    productName = programFile32Path + "\\CalvaBex Host\\RpcApp";
+                    tempRpcAppFolder = programFile32Path + "\\CalvaBex Host\\RpcApp";
                     zipDestinationFolder = programFile32Path + "\\CalvaBex Host\\CalvaBexPerformance\\RpcApp";
 
-                    ExtractZipAndMoveFilesToAppPath(zipSourceFolder, zipDestinationFolder, productName);
+                    ExtractZipAndMoveFilesToAppPath(zipSourceFolder, zipDestinationFolder, tempRpcAppFolder);
                 }
                 else if (pType == "hybrid" || productname == "CalvaBex")
                 {
                     zipSourceFolder = strAppDataPath + "\\CalvaBex\\" + dllZipName;
-                    productName = strAppDataPath + "\\CalvaBex\\RpcApp";
+                    tempRpcAppFolder = strAppDataPath + "\\CalvaBex\\RpcApp";
                     zipDestinationFolder = programFile32Path + "\\CalvaBex\\CalvaBexPerformance\\RpcApp";
                     Log.WriteErrorLog("[" + zipSourceFolder + "][" + zipDestinationFolder + "]");
-                    ExtractZipAndMoveFilesToAppPath(zipSourceFolder, zipDestinationFolder, productName);
+                    ExtractZipAndMoveFilesToAppPath(zipSourceFolder, zipDestinationFolder, tempRpcAppFolder);
                 }
                 else if (pType == "viewer" || productname == "CalvaBex Viewer")
                 {
                     zipSourceFolder = strAppDataPath + "\\CalvaBex Viewer\\" + dllZipName;
-                    productName = strAppDataPath + "\\CalvaBex Viewer\\RpcApp";
+                    tempRpcAppFolder = strAppDataPath + "\\CalvaBex Viewer\\RpcApp";
                     zipDestinationFolder = programFile32Path + "\\CalvaBex Viewer\\CalvaBexPerformance\\RpcApp";
                     Log.WriteErrorLog("[" + zipSourceFolder + "][" + zipDestinationFolder + "]");
-                    ExtractZipAndMoveFilesToAppPath(zipSourceFolder, zipDestinationFolder, productName);
+                    ExtractZipAndMoveFilesToAppPath(zipSourceFolder, zipDestinationFolder, tempRpcAppFolder);
                 }
 
                 try
