@@ -183,9 +183,9 @@ namespace BSUtility
                             try
                             {
                                 Log.WriteErrorLog("Linked screenshot to Session ID [" + sresult + "]");
-                                Thread p2pMsgHandleThread1 = new Thread(ClosePopup);
-                                p2pMsgHandleThread1.SetApartmentState(ApartmentState.STA);
-                                p2pMsgHandleThread1.Start();
+                                Thread closePopupThread = new Thread(ClosePopup);
+                                closePopupThread.SetApartmentState(ApartmentState.STA);
+                                closePopupThread.Start();
                             }
                             catch (Exception e1)
                             {
