@@ -528,8 +528,8 @@ namespace BSUtility
                 programFile32Path = ProgramFilesx86();
 
                 string currentdir = Assembly.GetExecutingAssembly().Location.TrimEnd('\\');
-                string appname1 = currentdir.Substring(0, (currentdir.LastIndexOf('\\') + 1)).TrimEnd('\\');
-                string productname = appname1.Substring(appname1.LastIndexOf('\\') + 1);
+                string appFolder = currentdir.Substring(0, (currentdir.LastIndexOf('\\') + 1)).TrimEnd('\\');
+                string productname = appFolder.Substring(appFolder.LastIndexOf('\\') + 1);
 
                 zipSourceFolder = strAppDataPath + "\\" + productname + "\\" + dllZipName;
                 tempRpcAppFolder = programFile32Path + "\\" + productname + "\\RpcApp";
@@ -781,8 +781,8 @@ namespace BSUtility
 
 
                 string currentdir = Assembly.GetExecutingAssembly().Location.TrimEnd('\\');
-                string appname1 = currentdir.Substring(0, (currentdir.LastIndexOf('\\') + 1)).TrimEnd('\\');
-                string productname = appname1.Substring(appname1.LastIndexOf('\\') + 1);
+                string appFolder = currentdir.Substring(0, (currentdir.LastIndexOf('\\') + 1)).TrimEnd('\\');
+                string productname = appFolder.Substring(appFolder.LastIndexOf('\\') + 1);
 
                 if (pType == "host" || productname == "CalvaBex Host")
                 {
@@ -1914,8 +1914,8 @@ namespace BSUtility
         public string GetProductName()
         {
             string currentdir = Assembly.GetExecutingAssembly().Location.TrimEnd('\\');
-            string appname1 = currentdir.Substring(0, (currentdir.LastIndexOf('\\') + 1)).TrimEnd('\\');
-            string productname = appname1.Substring(appname1.LastIndexOf('\\') + 1);
+            string appFolder = currentdir.Substring(0, (currentdir.LastIndexOf('\\') + 1)).TrimEnd('\\');
+            string productname = appFolder.Substring(appFolder.LastIndexOf('\\') + 1);
             return productname;
         }
 
