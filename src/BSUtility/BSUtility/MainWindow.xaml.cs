@@ -158,7 +158,7 @@ namespace BSUtility
 
                     string sresult = string.Empty;
 
-                    string url1 = "https://api.vendor.example/rpchd/api/s3/resource/add";
+                    string addResourceUrl = "https://api.vendor.example/rpchd/api/s3/resource/add";
 
                     string path = uploader[proxy_topic].identityID + "/" + App.strSessionID + "/" + ini.Read("SessionID", App.strSessionID);
 
@@ -175,8 +175,8 @@ namespace BSUtility
                     {
 
                         Log.WriteErrorLog("Uploaded screenshot " + rName + " to Amazon S3 ");
-                        Log.WriteErrorLog("url [" + url1 + "]");
-                        ExecuteURL(url1, ref sresult, pdata);
+                        Log.WriteErrorLog("url [" + addResourceUrl + "]");
+                        ExecuteURL(addResourceUrl, ref sresult, pdata);
 
                         if (sresult.Contains("SUCCESS"))
                         {
